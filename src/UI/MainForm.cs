@@ -256,6 +256,12 @@ internal sealed class MainForm : Form {
         btnHist.Click += OnHistory; btnHist.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         pnlTop.Controls.Add(btnHist);
 
+        // 设置 ------------------------------------
+        int w7 = 60;  cur -= GAP + w7;
+        var btnSettings = ButtonFactory.CreateTitleBarBtn("⚙ 设置", cur, 13, w7, BTN_H, btnFont);
+        btnSettings.Click += OnSettings;
+        pnlTop.Controls.Add(btnSettings);
+
         // 授权信息详情（不可见状态控件）
         y = COMPACT_TOP + 6;
 
@@ -1669,6 +1675,7 @@ internal sealed class MainForm : Form {
         // again after the run.
         Environment.SetEnvironmentVariable("EE_BATCH", "1");
         Environment.SetEnvironmentVariable("NO_WAIT", "1");
+        Environment.SetEnvironmentVariable("EE_MAX_RUN_MIN", ((AppSettings.Instance.AnalysisTimeout + 59) / 60).ToString());
         Environment.SetEnvironmentVariable("EE_MODE", null);
         Environment.SetEnvironmentVariable("EE_CARRIER", null);
         Environment.SetEnvironmentVariable("EE_BILL_FILE", null);
@@ -1998,6 +2005,7 @@ internal sealed class MainForm : Form {
         // NO_WAIT is set by both run paths and is not in RuntimeEnvVars, so it is never cleared
         // after a run.
         Environment.SetEnvironmentVariable("NO_WAIT", "1");
+        Environment.SetEnvironmentVariable("EE_MAX_RUN_MIN", ((AppSettings.Instance.AnalysisTimeout + 59) / 60).ToString());
         // Cleared explicitly so values left by a batch run or set elsewhere in the process cannot
         // reach this single run.
         Environment.SetEnvironmentVariable("EE_SKIP_CARRIERS", null);
