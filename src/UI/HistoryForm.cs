@@ -265,10 +265,7 @@ namespace SolneRix.UI
                     // opened.
                     Array.Sort(htmls, (a, b) => File.GetLastWriteTime(b).CompareTo(File.GetLastWriteTime(a)));
                     // UseShellExecute opens the HTML file with the system's default handler.
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(htmls[0])
-                    {
-                        UseShellExecute = true
-                    });
+                    ShellOpen.Document(htmls[0]);
                 }
                 else
                 {

@@ -745,8 +745,7 @@ internal sealed class MainForm : Form {
                     var files = Directory.GetFiles(folder, "*.html", SearchOption.AllDirectories);
                     if (files.Length > 0) {
                         Array.Sort(files, (a, b) => File.GetLastWriteTime(b).CompareTo(File.GetLastWriteTime(a)));
-                        System.Diagnostics.Process.Start(
-                            new System.Diagnostics.ProcessStartInfo(files[0]) { UseShellExecute = true });
+                        ShellOpen.Document(files[0]);
                     } else {
                         System.Diagnostics.Process.Start("explorer.exe", "\"" + folder + "\"");
                     }
@@ -845,7 +844,7 @@ internal sealed class MainForm : Form {
                 using (var fs = new System.IO.FileStream(tmpPath, System.IO.FileMode.Create, System.IO.FileAccess.Write)) {
                     stream.CopyTo(fs);
                 }
-                System.Diagnostics.Process.Start(tmpPath);
+                ShellOpen.Document(tmpPath);
             }
         } catch (Exception ex) {
             MessageBox.Show("打开使用说明失败：" + ex.Message, AppTitle,
@@ -3007,7 +3006,7 @@ internal sealed class MainForm : Form {
             var files = Directory.GetFiles(dir, "*.html");
             if (files.Length == 0) return;
             Array.Sort(files, (a, b) => File.GetLastWriteTime(b).CompareTo(File.GetLastWriteTime(a)));
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(files[0]) { UseShellExecute = true });
+            ShellOpen.Document(files[0]);
         } catch { }
     }
 
