@@ -341,6 +341,9 @@ namespace SolneRix.UI
                 r.Cells["first"].Value = Fmt(pr.First);
                 r.Cells["extra"].Value = Fmt(pr.Extra);
             }
+            // Mono's grid starts editing the first cell as soon as the first row is added, before
+            // its value is set; cancelling that edit keeps the value instead of the editor's blank.
+            this.dgv.CancelEdit();
             this._loading = false;
         }
 
