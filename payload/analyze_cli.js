@@ -474,9 +474,7 @@ function checkQuota(used) {
   const max = envInt('EE_MAX_ORDERS');
   const monthly = envInt('EE_MONTHLY_USED');
   if (max > 0 && monthly + used > max) {
-    const e = new Fatal('本月订单配额不足：已用 ' + monthly + ' 单 + 本次 ' + used + ' 单，超过上限 ' + max + ' 单，请升级档次');
-    e.quota = true;
-    throw e;
+    throw new Fatal('本月订单配额不足：已用 ' + monthly + ' 单 + 本次 ' + used + ' 单，超过上限 ' + max + ' 单，请升级档次');
   }
 }
 

@@ -264,7 +264,7 @@ namespace SolneRix.UI
                     // Several reports may exist in one folder. The one most recently written is
                     // opened.
                     Array.Sort(htmls, (a, b) => File.GetLastWriteTime(b).CompareTo(File.GetLastWriteTime(a)));
-                    // UseShellExecute opens the HTML file with the system's default handler.
+                    // ShellOpen opens the HTML file with the system's default handler.
                     ShellOpen.Document(htmls[0]);
                 }
                 else
