@@ -507,8 +507,8 @@ function runSingle(cfg, bits) {
   log('[PROGRESS] 3/5 读取订单');
   const orders = readOrders(process.env.EE_ORDER_DIR);
   if (orders.size === 0) throw new Fatal('订单目录中没有读到任何运单：' + (process.env.EE_ORDER_DIR || '(未指定)'));
-  log('[ORDERS_USED] ' + orders.size);
   checkQuota(orders.size);
+  log('[ORDERS_USED] ' + orders.size);
 
   log('[STAGE] 比对');
   log('[PROGRESS] 4/5 比对');

@@ -78,6 +78,7 @@ test('refusals: unauthorised carrier, bill without tracking column, quota, no or
   const quota = run(s, single(s, '申通', 'order', { EE_MAX_ORDERS: '100', EE_MONTHLY_USED: '95' }));
   assert.strictEqual(quota.code, 1);
   assert.match(quota.out, /^\[FATAL\] 本月订单配额不足/m);
+  assert.doesNotMatch(quota.out, /\[ORDERS_USED\]/);
   assert.strictEqual(run(s, single(s, '申通', 'order', { EE_MAX_ORDERS: '100', EE_MONTHLY_USED: '94' })).code, 0);
 
   const none = run(s, single(s, '申通', 'order', { EE_ORDER_DIR: path.join(s.shop, '没有') }));
