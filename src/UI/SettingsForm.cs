@@ -235,8 +235,8 @@ namespace SolneRix.UI
 
         /// <summary>
         /// Depth counting takes each top-level {...} as one row, including any nested braces inside
-        /// it. A missing maxKg becomes 999 and a missing add becomes 0. Values are shown with at
-        /// most two decimals, e.g. 0.125 -&gt; "0.13".
+        /// it. A missing maxKg, or one of 0 or less (纸箱重量's no-limit tier), becomes 999 and a
+        /// missing add becomes 0. Values are shown with at most two decimals, e.g. 0.125 -&gt; "0.13".
         /// </summary>
         private void ParseCartonJson(string json)
         {
@@ -260,6 +260,7 @@ namespace SolneRix.UI
                     {
                         string obj = json.Substring(objStart, i - objStart + 1);
                         double maxKg = ExtractDouble(obj, "maxKg", 999);
+                        if (maxKg <= 0) maxKg = 999;
                         double add = ExtractDouble(obj, "add", 0);
                         string desc = ExtractString(obj, "desc");
                         dgvCarton.Rows.Add(maxKg.ToString("0.##"), add.ToString("0.##"), desc);
@@ -550,16 +551,21 @@ namespace SolneRix.UI
             if (dr != DialogResult.Yes) return;
 
             int deleted = 0, failed = 0;
-            // Subfolders are removed recursively, then the files directly inside. The temp folders
-            // themselves are kept. failed also rises by one for a temp folder whose listing
-            // throws.
+            // Subfolders are removed recursively (their files count as deleted), then the files
+            // directly inside. The temp folders themselves are kept. failed also rises by one for a
+            // temp folder whose listing throws.
             foreach (var td in tempDirs)
             {
                 try
                 {
                     foreach (var sub in Directory.GetDirectories(td))
                     {
-                        try { Directory.Delete(sub, true); }
+                        try
+                        {
+                            int subFiles = Directory.GetFiles(sub, "*", SearchOption.AllDirectories).Length;
+                            Directory.Delete(sub, true);
+                            deleted += subFiles;
+                        }
                         catch { failed++; }
                     }
                     foreach (var f in Directory.GetFiles(td))
