@@ -2572,17 +2572,17 @@ internal sealed class MainForm : Form {
             this.BeginInvoke(new Action<string>(SetStatus), msg);
         } else {
             // Keywords are tested in this order, so an error word wins; "正在处理：…失败" shows red, not
-            // as running. Only the exact text "就绪" counts as ready. Unmatched messages get no icon
-            // and a neutral colour.
+            // as running, and "价格比对完成。" shows done. Only the exact text "就绪" counts as ready.
+            // Unmatched messages get no icon and a neutral colour.
             if (msg.Contains("失败") || msg.Contains("错误") || msg.Contains("异常")) {
                 lblStatus.ForeColor = BrandColors.StatusRed;
                 lblStatus.Text = "✕  " + msg;
-            } else if (msg.Contains("正在") || msg.Contains("处理") || msg.Contains("比对")) {
-                lblStatus.ForeColor = BrandColors.StatusRunning;
-                lblStatus.Text = "●  " + msg;
             } else if (msg.Contains("完成") || msg == "就绪" || msg.Contains("已取消")) {
                 lblStatus.ForeColor = BrandColors.StatusGreen;
                 lblStatus.Text = "✓  " + msg;
+            } else if (msg.Contains("正在") || msg.Contains("处理") || msg.Contains("比对")) {
+                lblStatus.ForeColor = BrandColors.StatusRunning;
+                lblStatus.Text = "●  " + msg;
             } else {
                 lblStatus.ForeColor = BrandColors.TextLight;
                 lblStatus.Text = msg;
@@ -3229,8 +3229,9 @@ internal sealed class MainForm : Form {
         box.BackColor = exists ? Color.White : BrandColors.InputBg;
     }
 
-    /// <summary>点击「上次」标签 → 使用上次路径重新运行比对。</summary>
+    /// <summary>左键点击「上次」标签 → 使用上次路径重新运行比对（右键打开报表，见 MouseClick）。</summary>
     private void OnLastAnalysisClick(object sender, EventArgs e) {
+        if (e is MouseEventArgs me && me.Button != MouseButtons.Left) return;
         if (_running) return;
         string time = AppSettings.Instance.LastAnalysisTime;
         if (string.IsNullOrEmpty(time)) return;
