@@ -223,7 +223,10 @@ namespace SolneRix.UI
                 if (File.Exists(this._path))
                     raw = File.ReadAllText(this._path, Encoding.UTF8);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "prices.json 读取失败，将以默认结构打开：\n" + ex.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
 
             if (string.IsNullOrEmpty(raw)) return;
 
@@ -498,6 +501,9 @@ namespace SolneRix.UI
                     return;
                 }
 
+                // Commits grid edits before the row count is checked, so named rows added in the
+                // grid count as existing data. On append they are kept alongside the imported ones.
+                WriteBackGrid();
                 string msg = m.Rows.Count > 0
                     ? "追加到现有数据（是）\n覆盖现有数据（否）\n取消则放弃导入"
                     : "";
@@ -510,9 +516,6 @@ namespace SolneRix.UI
                     append = dr == DialogResult.Yes;
                 }
 
-                // Commits grid edits before append or overwrite. On append, named rows added in
-                // the grid are kept alongside the imported ones.
-                WriteBackGrid();
                 if (append)
                     m.Rows.AddRange(newRows);
                 else
@@ -585,15 +588,15 @@ namespace SolneRix.UI
         {
             if (MessageBox.Show(this, "将把「" + this._current + "」重置为默认档位结构并清空所有省份行，是否继续？", "恢复默认",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-            // The grid is not written back first, so any unsaved edits for this carrier are
-            // dropped with the old model.
+            // The filter is cleared while the old model is still in place, so the write-back it
+            // triggers lands in the old model, which is then dropped with any unsaved edits.
+            this.txtFilter.Text = "";
             this._carriers[this._current] = new CarrierModel
             {
                 Tiers = DefaultTiers(this._current),
                 ExtraFrom = DefaultExtraFrom(this._current),
                 Rows = new List<ProvRow>()
             };
-            this.txtFilter.Text = "";
             RebuildColumns();
             LoadRows();
         }
