@@ -233,9 +233,10 @@ namespace SolneRix.UI
         {
             value = 0;
             if (string.IsNullOrWhiteSpace(text)) return false;
-            // The full-width comma and the ideographic full stop act as decimal points. '%' is
-            // dropped without scaling, so "15%" parses as 15, not 0.15.
+            // The full-width comma and the ideographic full stop act as decimal points. A '%'
+            // divides by 100, so "15%" parses as 0.15.
             var t = text.Trim().Replace('，', '.').Replace('。', '.').Replace("%", "");
+            bool percent = text.IndexOf('%') >= 0;
             double parsed;
             // Invariant culture comes first, so "0.5" works under any locale; the current culture
             // is the fallback.
@@ -245,7 +246,7 @@ namespace SolneRix.UI
             }
             // Written as a negation so that NaN is rejected as well as zero and negatives.
             if (!(parsed > 0)) return false;
-            value = parsed;
+            value = percent ? parsed / 100 : parsed;
             return true;
         }
 
