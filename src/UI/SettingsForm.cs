@@ -272,9 +272,6 @@ namespace SolneRix.UI
 
         private void OnSave(object sender, EventArgs e)
         {
-            // === 保存超时设置 ===
-            AppSettings.Instance.AnalysisTimeout = (int)nudTimeout.Value;
-
             // === 验证纸箱补偿表格 ===
             var errors = new List<string>();
             // Upper bounds must rise strictly row by row. Starting at -1 lets the first row be 0.
@@ -315,8 +312,11 @@ namespace SolneRix.UI
                 return;
             }
 
-            // Settings are saved before carton.json is written, so a write failure below leaves
-            // the timeout already saved.
+            // === 保存超时设置 ===
+            // Set only once the table is valid, so a failed check followed by Cancel keeps the old
+            // timeout. Settings are saved before carton.json is written, so a write failure below
+            // leaves the timeout already saved.
+            AppSettings.Instance.AnalysisTimeout = (int)nudTimeout.Value;
             AppSettings.Instance.Save();
 
             // === 写入 carton.json ===
@@ -341,7 +341,7 @@ namespace SolneRix.UI
                     sb.Append("  { \"maxKg\": " + maxKg.ToString("0.##") + ", \"add\": " + addKg.ToString("0.##"));
                     // An empty desc is omitted; on load ExtractString then returns "".
                     if (!string.IsNullOrEmpty(desc))
-                        sb.Append(", \"desc\": \"" + desc.Replace("\"", "\\\"") + "\"");
+                        sb.Append(", \"desc\": \"" + desc.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
                     sb.Append(" }");
                     cartonCount++;
                 }
@@ -424,8 +424,8 @@ namespace SolneRix.UI
         }
 
         /// <summary>
-        /// Returns the text between the first two double quotes after the key's colon, or "" when
-        /// any of them is missing.
+        /// Returns the text of the first quoted string after the key's colon, or "" when it is
+        /// missing or unterminated.
         /// </summary>
         private static string ExtractString(string json, string key)
         {
@@ -436,8 +436,10 @@ namespace SolneRix.UI
             if (colon < 0) return "";
             int q1 = json.IndexOf('"', colon + 1);
             if (q1 < 0) return "";
-            int q2 = json.IndexOf('"', q1 + 1);
-            if (q2 < 0) return "";
+            // An escaped quote (\") does not end the string; each backslash skips the next char.
+            int q2 = q1 + 1;
+            while (q2 < json.Length && json[q2] != '"') q2 += json[q2] == '\\' ? 2 : 1;
+            if (q2 >= json.Length) return "";
             return json.Substring(q1 + 1, q2 - q1 - 1)
                 .Replace("\\\\", "\\").Replace("\\\"", "\"");
         }
