@@ -118,10 +118,13 @@ namespace SolneRix.UI
                     {
                         if (_instance == null)
                         {
-                            _instance = new AppSettings();
+                            var settings = new AppSettings();
                             // The constructor only sets the path. Load runs here once, on the
-                            // first access to Instance, while the lock is held.
-                            _instance.Load();
+                            // first access to Instance, while the lock is held, and the instance
+                            // is published only after it, so the outer check never sees it half
+                            // loaded.
+                            settings.Load();
+                            _instance = settings;
                         }
                     }
                 }
@@ -292,10 +295,11 @@ namespace SolneRix.UI
                 // 先写临时文件，再重命名。防止写一半掉电导致 settings.json 损坏
                 string tmpPath = _filePath + ".tmp";
                 // WriteAllText overwrites any .tmp left by an earlier failed save. File.Move fails
-                // when the target exists, which is why the old file is deleted first.
+                // when the target exists, so an existing file is swapped in one step by
+                // File.Replace and there is no moment without a settings file.
                 File.WriteAllText(tmpPath, json, System.Text.Encoding.UTF8);
-                if (File.Exists(_filePath)) File.Delete(_filePath);
-                File.Move(tmpPath, _filePath);
+                if (File.Exists(_filePath)) File.Replace(tmpPath, _filePath, null);
+                else File.Move(tmpPath, _filePath);
             }
             catch (Exception ex)
             {
@@ -319,14 +323,15 @@ namespace SolneRix.UI
         private static int GetInt(Dictionary<string, object> d, string key, int def)
         {
             object val;
-            // JSON true and false map to 1 and 0. A double is truncated toward zero, so 12.9 gives
-            // 12. Any other value, such as a string, is parsed from its text, falling back to def
+            // JSON true and false map to 1 and 0. A fractional number, which the serializer gives
+            // as a decimal (or a double), is truncated toward zero, so 12.9 gives 12. Any other value, such as a string, is parsed from its text, falling back to def
             // when parsing fails.
             if (!d.TryGetValue(key, out val) || val == null) return def;
             if (val is bool b) return b ? 1 : 0;
             if (val is int i) return i;
             if (val is long l) return (int)l;
             if (val is double dbl) return (int)dbl;
+            if (val is decimal dec) return (int)dec;
             int result;
             return int.TryParse(val.ToString(), out result) ? result : def;
         }
