@@ -192,9 +192,9 @@ namespace SolneRix.UI {
             // Every quoted string anywhere in the text is taken as a name, so the file's layout
             // beyond quoting doesn't matter.
             foreach (Match m in Regex.Matches(json, @"""((?:\\.|[^""\\])*)""")) {
-                // Only escaped quotes and backslashes are turned back into plain characters; the
-                // result is trimmed.
-                string v = m.Groups[1].Value.Replace("\\\"", "\"").Replace("\\\\", "\\").Trim();
+                // Escapes are undone in one pass: \t becomes a tab, and any other escaped
+                // character, such as a quote or backslash, stands for itself. The result is trimmed.
+                string v = Regex.Replace(m.Groups[1].Value, @"\\(.)", x => x.Groups[1].Value == "t" ? "\t" : x.Groups[1].Value).Trim();
                 // Blank names are dropped here, but duplicates are kept.
                 if (v.Length > 0) ret.Add(v);
             }
