@@ -36,6 +36,8 @@ internal sealed class MainForm : Form {
 
     private readonly ToolTip _tip = new ToolTip();
     private CancellationTokenSource _cts;
+    // The last recent-paths or template menu; each new one disposes it.
+    private ContextMenuStrip _popupMenu;
     private volatile bool _running = false;
     private bool _logAutoScroll = true;
 
@@ -1088,7 +1090,10 @@ internal sealed class MainForm : Form {
                 var asm = System.Reflection.Assembly.GetExecutingAssembly();
                 using (var stream = asm.GetManifestResourceStream("Loader.qrcode_pay.png")) {
                     if (stream != null) {
-                        var img = Image.FromStream(stream);
+                        // A copy, since an image read from a stream needs the stream, which the
+                        // using block closes.
+                        Image img;
+                        using (var src = Image.FromStream(stream)) img = new Bitmap(src);
                         var pic = new PictureBox {
                             Image = img,
                             SizeMode = PictureBoxSizeMode.Zoom,
@@ -1169,7 +1174,10 @@ internal sealed class MainForm : Form {
                 var asm = System.Reflection.Assembly.GetExecutingAssembly();
                 using (var stream = asm.GetManifestResourceStream("Loader.qrcode_contact.jpg")) {
                     if (stream != null) {
-                        var img = Image.FromStream(stream);
+                        // A copy, since an image read from a stream needs the stream, which the
+                        // using block closes.
+                        Image img;
+                        using (var src = Image.FromStream(stream)) img = new Bitmap(src);
                         var pic = new PictureBox {
                             Image = img,
                             SizeMode = PictureBoxSizeMode.Zoom,
@@ -1719,6 +1727,7 @@ internal sealed class MainForm : Form {
 
     private void ShowRecentPaths(Button anchor, string type) {
         var menu = new ContextMenuStrip();
+        _popupMenu?.Dispose(); _popupMenu = menu;
         menu.Font = new Font("Microsoft YaHei UI", 9F);
 
         List<string> items;
@@ -1772,6 +1781,7 @@ internal sealed class MainForm : Form {
     private void OnTemplateClick(object sender, EventArgs e) {
         if (_running) return;
         var menu = new ContextMenuStrip();
+        _popupMenu?.Dispose(); _popupMenu = menu;
         menu.Font = new Font("Microsoft YaHei UI", 9F);
 
         var saveItem = menu.Items.Add("📁  保存当前路径为模板…");
