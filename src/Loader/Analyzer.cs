@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using SolneRix.License;
 
@@ -283,7 +284,9 @@ namespace SolneRix.Loader
 			foreach (char c in a)
 				if (c == ' ' || c == '\t' || c == '"') { needQuote = true; break; }
 			if (!needQuote) return a;
-			return "\"" + a.Replace("\"", "\\\"") + "\"";
+			// Backslashes before a quote or before the closing quote are doubled, so a trailing
+			// backslash, as in "C:\a b\", does not escape the closing quote.
+			return "\"" + Regex.Replace(a, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
 		}
 
 		private static string ComputePayloadFingerprint()
