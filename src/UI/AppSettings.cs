@@ -324,8 +324,9 @@ namespace SolneRix.UI
         {
             object val;
             // JSON true and false map to 1 and 0. A fractional number, which the serializer gives
-            // as a decimal (or a double), is truncated toward zero, so 12.9 gives 12. Any other value, such as a string, is parsed from its text, falling back to def
-            // when parsing fails.
+            // as a decimal (or a double), is truncated toward zero, so 12.9 gives 12. Any other
+            // value, such as a string, is parsed from its text, falling back to def when parsing
+            // fails.
             if (!d.TryGetValue(key, out val) || val == null) return def;
             if (val is bool b) return b ? 1 : 0;
             if (val is int i) return i;
