@@ -4,7 +4,6 @@ using System.Threading;
 using System.Windows.Forms;
 using SolneRix.License;
 using SolneRix.UI;
-using Microsoft.Win32;
 
 namespace SolneRix.Loader
 {

@@ -1,15 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
-using System.Management;
 using System.Web.Script.Serialization;
-using System.IO.Compression;
-using System.Runtime.Remoting;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Timers;
 
 
 
