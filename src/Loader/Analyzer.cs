@@ -88,7 +88,7 @@ namespace SolneRix.Loader
 			string payloadFp = ComputePayloadFingerprint();
 			// The stamp looks like "v3.0-<exe size>-<16 hex chars>". If any part differs from the
 			// stored stamp, the payload is unpacked again.
-			string expectedStamp = "v3.0-" + loaderSize + "-" + payloadFp;
+			string expectedStamp = VersionTag + "-" + loaderSize + "-" + payloadFp;
 
 			string existing = File.Exists(stamp) ? File.ReadAllText(stamp) : "";
 			// A missing node.exe or analyze_cli.js forces extraction even when the stamp matches.
@@ -151,11 +151,10 @@ namespace SolneRix.Loader
 			int maxMin = ParseEnvInt("EE_MAX_RUN_MIN", 30);
 			// 心跳间隔 EE_IDLE_WARN_MIN：超时未产生任何 stdout/stderr 的行则周期性记一次日志。
 			int idleMin = ParseEnvInt("EE_IDLE_WARN_MIN", 5);
-			// Despite its name, this holds the start time; elapsed minutes since it are compared
-			// with maxMin.
-			DateTime deadline = DateTime.Now;
+			// Elapsed minutes since the start are compared with maxMin.
+			DateTime startTime = DateTime.Now;
 			// Idle time is counted from launch until the first output line arrives.
-			long lastOutputTicks = deadline.Ticks;
+			long lastOutputTicks = startTime.Ticks;
 			int idleWarnCount = 0;
 
 			using (Process p = new Process { StartInfo = psi })
@@ -198,15 +197,15 @@ namespace SolneRix.Loader
 						// child's own exit codes.
 						return 130;
 					}
-					if ((DateTime.Now - deadline).TotalMinutes > maxMin)
+					if ((DateTime.Now - startTime).TotalMinutes > maxMin)
 					{
 						Log(stdoutLog, string.Format("[FATAL] 子进程运行超过 {0} 分钟，已强制终止（如需调整请设环境变量 EE_MAX_RUN_MIN=分钟数）", maxMin));
 						try { p.Kill(); } catch { /* already gone */ }
 						return 124;
 					}
 					// 心跳：卡住侦测。子进程每隔 idleMin 分钟无输出给出明确提示。
-					long lastNs = Interlocked.Read(ref lastOutputTicks);
-					double minutesIdle = (DateTime.Now - new DateTime(lastNs)).TotalMinutes;
+					long lastTicks = Interlocked.Read(ref lastOutputTicks);
+					double minutesIdle = (DateTime.Now - new DateTime(lastTicks)).TotalMinutes;
 					// Example: idleMin 5 and 12 idle minutes give index 2. A warning is logged
 					// only when the index passes the highest one already warned.
 					int warnIdx = (int)(minutesIdle / idleMin);
@@ -358,9 +357,9 @@ namespace SolneRix.Loader
 						string dir = Path.GetDirectoryName(nodeExePath);
 						if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
 						{
-							foreach (string lock_ in Directory.GetFiles(dir, ".~lock*"))
+							foreach (string lockFile in Directory.GetFiles(dir, ".~lock*"))
 							{
-								try { File.Delete(lock_); Log(log, "[Loader] 已清理残留锁文件：" + Path.GetFileName(lock_)); }
+								try { File.Delete(lockFile); Log(log, "[Loader] 已清理残留锁文件：" + Path.GetFileName(lockFile)); }
 								catch { /* 某些锁文件会被持续占用，不影响后续 overwrite */ }
 							}
 						}
