@@ -110,8 +110,7 @@ namespace SolneRix.Loader
 					Analyzer.PropagateLicenseEnv(result);
 					// The child writes straight to this console; the sinks receive only the
 					// loader's own messages.
-					return Analyzer.Run(args, false,
-						new Action<string>(ConsoleLog), new Action<string>(ConsoleErr), CancellationToken.None);
+					return Analyzer.Run(args, false, ConsoleLog, ConsoleErr, CancellationToken.None);
 				}
 				else
 				{
