@@ -55,7 +55,7 @@ internal sealed class MainForm : Form {
     private bool _isBatchRun = false;
 
     // 授权信息控件
-    private Label _lblMachineId, _lblStatus2, _lblExpiry, _lblDays;
+    private Label _lblMachineId, _lblLicenseStatus, _lblExpiry, _lblDays;
     private Label _lblFeatures, _lblTier, _lblTrial;
 
     // 完成摘要 & 导入控件
@@ -79,7 +79,6 @@ internal sealed class MainForm : Form {
 
     // 主窗体公用色板统一来自 UI.BrandColors
     private static readonly Color BrandRed  = BrandColors.BrandRed;
-    private static readonly Color BrandGold = BrandColors.BrandGold;
 
     private static readonly string[] RuntimeEnvVars = new string[] {
         "EE_MODE", "EE_CARRIER", "EE_BILL_FILE", "EE_ORDER_DIR", "EE_PRICE_FILE",
@@ -273,7 +272,7 @@ internal sealed class MainForm : Form {
 
         int iy = 4;
         AddInfoRow(pnlInfo, "机器码：", 14, iy, out _lblMachineId);
-        AddInfoRow(pnlInfo, "授权状态：", 390, iy, out _lblStatus2); iy += 22;
+        AddInfoRow(pnlInfo, "授权状态：", 390, iy, out _lblLicenseStatus); iy += 22;
         AddInfoRow(pnlInfo, "到期日期：", 14, iy, out _lblExpiry);
         AddInfoRow(pnlInfo, "剩余天数：", 390, iy, out _lblDays);     iy += 22;
         AddInfoRow(pnlInfo, "已授权快递：", 14, iy, out _lblFeatures); { _lblFeatures.Size = new Size(610, 20); iy += 22; }
@@ -927,15 +926,15 @@ internal sealed class MainForm : Form {
             };
 
             // Four cards share the width minus a 16 px margin on each side, for example a client
-            // width of 504 gives 118 px cards. cardY is used as the card height.
+            // width of 504 gives 118 px cards.
             int cardWid = (w - 32) / 4;
-            int cardY = 110;
+            int cardHeight = 110;
             for (int i = 0; i < 4; i++) {
                 int x = 16 + i * cardWid;
                 bool isHot = (i == 1);
                 var panel = new Panel {
                     Location = new Point(x, cY),
-                    Size = new Size(cardWid, cardY),
+                    Size = new Size(cardWid, cardHeight),
                     BackColor = isHot
                         ? Color.FromArgb(255, 247, 245)
                         : Color.White,
@@ -1036,7 +1035,7 @@ internal sealed class MainForm : Form {
                     panel.Controls.Add(lHot);
                 }
             }
-            cY += cardY + 10;
+            cY += cardHeight + 10;
 
             // ========== 支付说明 ==========
             var lblInstruct = new Label {
@@ -1229,7 +1228,7 @@ internal sealed class MainForm : Form {
     private void OnShowLicenseInfo(object sender, EventArgs e) {
         var sb = new StringBuilder();
         sb.AppendLine("机器码：" + _lblMachineId.Text);
-        sb.AppendLine("授权状态：" + _lblStatus2.Text);
+        sb.AppendLine("授权状态：" + _lblLicenseStatus.Text);
         sb.AppendLine("到期日期：" + _lblExpiry.Text);
         sb.AppendLine("剩余天数：" + _lblDays.Text);
         sb.AppendLine("已授权快递：" + _lblFeatures.Text);
@@ -1267,14 +1266,14 @@ internal sealed class MainForm : Form {
         _lblMachineId.Text = License.MachineId.GetDisplay();
         if (_lic != null && _lic.Valid) {
             if (_lic.IsTrial) {
-                _lblStatus2.Text = "● 试用版";
-                _lblStatus2.ForeColor = BrandColors.StatusAmber;
+                _lblLicenseStatus.Text = "● 试用版";
+                _lblLicenseStatus.ForeColor = BrandColors.StatusAmber;
                 _lblEdition.Text = "【试用版】";
                 _lblEdition.ForeColor = Color.FromArgb(255, 220, 100);
             } else {
                 var tier = License.TierInfo.FromMaxOrders(_lic.MaxOrders);
-                _lblStatus2.Text = "● 已激活（正式版）";
-                _lblStatus2.ForeColor = BrandColors.StatusGreen;
+                _lblLicenseStatus.Text = "● 已激活（正式版）";
+                _lblLicenseStatus.ForeColor = BrandColors.StatusGreen;
                 _lblEdition.Text = "【" + tier.Name + "】";
                 _lblEdition.ForeColor = Color.FromArgb(255, 220, 100);
             }
@@ -1315,8 +1314,8 @@ internal sealed class MainForm : Form {
                 _lblTrial.ForeColor = Color.Gray;
             }
         } else {
-            _lblStatus2.Text = "● 未激活";
-            _lblStatus2.ForeColor = Color.Red;
+            _lblLicenseStatus.Text = "● 未激活";
+            _lblLicenseStatus.ForeColor = Color.Red;
             _lblExpiry.Text = "—";
             _lblDays.Text = "—";
             _lblFeatures.Text = "—";
@@ -1413,12 +1412,12 @@ internal sealed class MainForm : Form {
     /// </summary>
     private static string DescribeFeatures(byte bits) {
         var allCarriers = AppSettings.AllCarriers;
-        var sb = new List<string>();
+        var names = new List<string>();
         for (int i = 0; i < allCarriers.Length; i++) {
-            if ((bits & (1 << i)) != 0) sb.Add(allCarriers[i]);
+            if ((bits & (1 << i)) != 0) names.Add(allCarriers[i]);
         }
-        if (sb.Count == 0) return "—";
-        return string.Join(" / ", sb.ToArray());
+        if (names.Count == 0) return "—";
+        return string.Join(" / ", names.ToArray());
     }
 
 
@@ -1692,7 +1691,6 @@ internal sealed class MainForm : Form {
         AppSettings.Instance.Save();
 
         // 通过 Analyzer 内部静态方法直接运行
-        string exeDir = GetExeDir();
         string[] args = new[] { baseDir };
         // Set before the worker starts so OnRunFinished books the total to the batch bucket.
         // OnRunFinished resets it.
@@ -2187,7 +2185,6 @@ internal sealed class MainForm : Form {
         }
 
         // 记录上次分析
-        string billP = (txtBillFile.Text ?? "").Trim();
         string result = code == 0 ? (modeLabel + "完成") : (code == 130 ? "已取消" : "失败(退出码" + code.ToString() + ")");
         AppSettings.Instance.LastAnalysisTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
         // This is always the temp folder beside the exe, not the run's own folder. Right-clicking
@@ -2354,8 +2351,8 @@ internal sealed class MainForm : Form {
                             if (lblProgress != null) lblProgress.Text = string.IsNullOrEmpty(msgText) ? (v.ToString() + "%") : msgText;
                         }
                     }
-                    string short5 = string.IsNullOrEmpty(msgText) ? body : msgText;
-                    SetStatus("正在处理：" + short5 + " …");
+                    string statusText = string.IsNullOrEmpty(msgText) ? body : msgText;
+                    SetStatus("正在处理：" + statusText + " …");
                 } catch { }
             } else if (line.StartsWith("[BATCH_CARRIER] ")) {
                 string carrierName = line.Substring("[BATCH_CARRIER] ".Length).Trim();
