@@ -162,7 +162,6 @@ namespace SolneRix.UI
             var lbl = new Label { Text = label, Location = new Point(14, _rowY + 3), Size = new Size(120, 22), ForeColor = Color.FromArgb(70, 65, 58), TextAlign = ContentAlignment.MiddleRight };
             var t = new TextBox { Location = new Point(140, _rowY), Size = new Size(400, 24), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             var tt = new Label { Text = tip, Location = new Point(142, _rowY + 25), Size = new Size(410, 16), ForeColor = Color.FromArgb(160, 155, 148), Font = new Font("Microsoft YaHei UI", 7.5f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-            _lblHost = lbl;
             pnlDetail.Controls.Add(lbl); pnlDetail.Controls.Add(t); pnlDetail.Controls.Add(tt);
             // Each row is 46 px tall and rows stack in call order, so reordering the calls in
             // BuildDetailPanel reorders the form.
@@ -180,8 +179,6 @@ namespace SolneRix.UI
             _rowY += 46;
             return cb;
         }
-
-        private Label _lblHost;
 
         private Button MakeButton(string text, int x, int y, int w)
         {
