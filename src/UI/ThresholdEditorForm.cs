@@ -149,8 +149,7 @@ namespace SolneRix.UI
             // An empty cell may be left so the user can move on; OnSave still rejects it through
             // TryParse.
             if (t.Length == 0) { dgv.Rows[e.RowIndex].ErrorText = ""; return; }
-            double d;
-            if (!TryParse(t, out d)) { dgv.Rows[e.RowIndex].ErrorText = "请输入大于 0 的数字"; e.Cancel = true; }
+            if (!TryParse(t, out _)) { dgv.Rows[e.RowIndex].ErrorText = "请输入大于 0 的数字"; e.Cancel = true; }
             else dgv.Rows[e.RowIndex].ErrorText = "";
         }
 
