@@ -193,20 +193,19 @@ namespace SolneRix.UI
                 }
                 catch { timeStr = tsPart; }
 
-                string rest = suffix;
                 string carrier = "", mode = "";
-                int lastUs = rest.LastIndexOf('_');
+                int lastUs = suffix.LastIndexOf('_');
                 // The split is at the last underscore, so "A_B_C" gives carrier "A_B" and mode
                 // "C". A suffix with no underscore after its first character goes wholly to
                 // carrier.
                 if (lastUs > 0)
                 {
-                    carrier = rest.Substring(0, lastUs);
-                    mode = rest.Substring(lastUs + 1);
+                    carrier = suffix.Substring(0, lastUs);
+                    mode = suffix.Substring(lastUs + 1);
                 }
                 else
                 {
-                    carrier = rest;
+                    carrier = suffix;
                 }
 
                 int fileCount = 0;
