@@ -7,9 +7,9 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace SolneRix.UI {
-    // 【v3.6.29】"邮政重点省份设置"弹窗。负责
+    // "邮政重点省份设置"弹窗。负责
     //   - 读 special_provs.json（程序目录下）
-    //   - 每行录一个省份/城市名（v3.6.29 默认增补深圳/徐州）
+    //   - 每行录一个省份/城市名（默认含深圳/徐州）
     //   - 点保存写回文件（原文件先备份为 .bak）
     internal sealed class SpecialProvsEditorForm : Form {
         private TextBox txtList;
